@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace LibraryUpdater.Tests
@@ -35,6 +36,12 @@ namespace LibraryUpdater.Tests
             using (var p = Process.Start(info))
                 p.WaitForExit();
             return File.ReadAllText(Path.Combine(dir, "log"));
+        }
+
+        Process StartStandIn(string path)
+        {
+            File.Copy(Path.Combine(Bin, "LGBridge"), path);
+            return Process.Start(new ProcessStartInfo(path) { UseShellExecute = false });
         }
 
         [Theory]
@@ -74,6 +81,33 @@ namespace LibraryUpdater.Tests
 
             Assert.Contains("unable to locate install path:", log);
             Assert.DoesNotContain("install new library version", log);
+        }
+
+        [Fact]
+        public void KillsBridgeHoldingLibraryRetriesOnceAndRestartsIt()
+        {
+            var install = Directory.CreateDirectory(Path.Combine(dir, "install")).FullName;
+            SetPath(Wow, install);
+            var bridgePath = Path.Combine(install, "LGBridge.exe");
+            var held = StartStandIn(Path.Combine(install, "LibHTTP.dll"));
+            var bridge = StartStandIn(bridgePath);
+            try
+            {
+                var log = Run();
+
+                Assert.Equal(2, log.Split('\n').Count(l => l.StartsWith("LGAirDriveInstaller: failed to install LibHTTP.dll")));
+                Assert.Contains("kill LGBridge and try again!", log);
+                Assert.Contains("installed LibRemoteAccess.dll!", log);
+                Assert.Contains("open killed SELSALIO Bridge...", log);
+                Assert.True(bridge.HasExited);
+                Assert.Contains(Process.GetProcessesByName("LGBridge"), p => p.MainModule.FileName == bridgePath);
+            }
+            finally
+            {
+                held.Kill();
+                foreach (var p in Process.GetProcessesByName("LGBridge").Where(p => !p.HasExited))
+                    p.Kill();
+            }
         }
     }
 }
