@@ -50,10 +50,17 @@ namespace LibraryUpdater
                             var processList = Process.GetProcessesByName("LGBridge");
                             foreach(var p in processList)
                             {
-                                p.Kill();
-                                // Waits at most one second per process, so the retry can still
-                                // find the file locked if the process exits slowly.
-                                p.WaitForExit(1000);
+                                try
+                                {
+                                    p.Kill();
+                                    // Waits at most one second per process, so the retry can still
+                                    // find the file locked if the process exits slowly.
+                                    p.WaitForExit(1000);
+                                }
+                                catch (Exception ex)
+                                {
+                                    PrintLog(ex.Message);
+                                }
                             }
                             restartRequired = true;
                             // Step back so the same library is copied again after LGBridge is

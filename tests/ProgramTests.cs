@@ -26,9 +26,10 @@ namespace LibraryUpdater.Tests
             File.WriteAllText(Path.Combine(folder, "values.xml"), $"<values><value name=\"Path\" type=\"string\">{path}</value></values>");
         }
 
-        string Run(string programFiles = null)
+        string Run(string programFiles = null, string user = null)
         {
-            var info = new ProcessStartInfo("mono", Path.Combine(Bin, "LibraryUpdater.exe")) { UseShellExecute = false, WorkingDirectory = Path.Combine(dir, "run") };
+            var updater = Path.Combine(Bin, "LibraryUpdater.exe");
+            var info = new ProcessStartInfo(user == null ? "mono" : "runuser", user == null ? updater : $"-u {user} -- mono {updater}") { UseShellExecute = false, WorkingDirectory = Path.Combine(dir, "run") };
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "reg");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["MONO_TRACE_LISTENER"] = Path.Combine(dir, "log");
@@ -83,8 +84,10 @@ namespace LibraryUpdater.Tests
             Assert.DoesNotContain("install new library version", log);
         }
 
-        [Fact]
-        public void KillsBridgeHoldingLibraryRetriesOnceAndRestartsIt()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void KillsBridgeHoldingLibraryRetriesOnceAndRestartsIt(bool killDenied)
         {
             var install = Directory.CreateDirectory(Path.Combine(dir, "install")).FullName;
             SetPath(Wow, install);
@@ -93,13 +96,19 @@ namespace LibraryUpdater.Tests
             var bridge = StartStandIn(bridgePath);
             try
             {
-                var log = Run();
+                if (killDenied)
+                {
+                    // Run as nobody, which may write these files but not kill the bridge run by root.
+                    File.WriteAllText(Path.Combine(dir, "log"), "");
+                    Process.Start("chmod", $"-R a+rwx {dir}").WaitForExit();
+                }
+                var log = Run(user: killDenied ? "nobody" : null);
 
                 Assert.Equal(2, log.Split('\n').Count(l => l.StartsWith("LGAirDriveInstaller: failed to install LibHTTP.dll")));
                 Assert.Contains("kill LGBridge and try again!", log);
                 Assert.Contains("installed LibRemoteAccess.dll!", log);
                 Assert.Contains("open killed SELSALIO Bridge...", log);
-                Assert.True(bridge.HasExited);
+                Assert.Equal(!killDenied, bridge.HasExited);
                 Assert.Contains(Process.GetProcessesByName("LGBridge"), p => p.MainModule.FileName == bridgePath);
             }
             finally
