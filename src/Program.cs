@@ -110,10 +110,10 @@ namespace LibraryUpdater
             using (var key = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\SELSALIO Electronics\SELSALIO Bridge\1.0")
                 ?? Registry.LocalMachine.OpenSubKey(@"Software\SELSALIO Electronics\SELSALIO Bridge\1.0"))
             {
-                if(key != null){
-                    // A key without a "Path" value throws here rather than falling back to the
-                    // default path.
-                    return key.GetValue("Path").ToString();
+                // A key without a "Path" value falls back to the default path.
+                var value = key?.GetValue("Path");
+                if(value != null){
+                    return value.ToString();
                 }
             }
 
